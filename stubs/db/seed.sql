@@ -16,12 +16,13 @@ INSERT INTO KHKAdressen (Mandant, Adresse, Kategorie, Matchcode, Name1, Name2, P
   (1, 4, 41, 'MUELLER-LAGER', 'Müller GmbH', 'Lager Nord', NULL, NULL, NULL, NULL, 'Industriestraße 5', 'DE', '22113', 'Hamburg'),
   (1, 5, 41, 'SCHMIDT-WERK', 'Schmidt KG', 'Werk 2', NULL, NULL, NULL, NULL, 'Werkstraße 9', 'DE', '85221', 'Dachau'),
   (1, 6, 0, 'BAUER', 'Bauer OHG', NULL, NULL, NULL, NULL, NULL, 'Dorfweg 2', 'DE', '01067', 'Dresden'),
+  (1, 7, 0, 'KLEIN', 'Klein GmbH', NULL, NULL, NULL, NULL, NULL, 'Gasse 4', 'DE', '04109', 'Leipzig'),
   (1, 10, 0, 'NORD', 'Lieferant Nord GmbH', NULL, 'Hafenstraße 1', 'DE', '20457', 'Hamburg', NULL, NULL, NULL, NULL),
   (2, 1, 0, 'ANDERER', 'Anderer Mandant GmbH', NULL, NULL, NULL, NULL, NULL, 'Weg 1', 'DE', '50667', 'Köln');
 INSERT INTO KHKAdressenverweise VALUES (1, 4, 41, 'D10000.4', -1), (1, 5, 41, 'D10001.5', -1);
 INSERT INTO KHKKontokorrent (Mandant, Kto, KtoArt, Matchcode, Adresse, Rechnungsempfaenger, Preisliste) VALUES
   (1, 'D10000', 'D', 'MUELLER', 1, NULL, 1), (1, 'D10001', 'D', 'SCHMIDT', 2, '', 0), (1, 'D10002', 'D', 'WEBER', 3, 'D10001', 0),
-  (1, 'D10003', 'D', 'BAUER', 6, NULL, 0), (1, 'K70000', 'K', 'NORD', 10, NULL, 0), (2, 'D10000', 'D', 'ANDERER', 1, NULL, 0);
+  (1, 'D10003', 'D', 'BAUER', 6, NULL, 0), (1, 'D10004', 'D', 'KLEIN', 7, 'D10001', 0), (1, 'K70000', 'K', 'NORD', 10, NULL, 0), (2, 'D10000', 'D', 'ANDERER', 1, NULL, 0);
 INSERT INTO KHKAnsprechpartner VALUES (1, 1, 1, 'Herr', 'Max', 'Müller', '030 123', 'max@mueller.example'),
   (1, 2, 2, 'Frau', 'Erika', 'Schmidt', '089 456', 'erika@schmidt.example'), (1, 3, 10, 'Herr', 'Jan', 'Nord', '040 789', NULL);
 INSERT INTO KHKProjekte VALUES (1, 'P100', 'Messe 2026'), (1, 'P200', 'Umbau');
