@@ -73,3 +73,10 @@ INSERT INTO KHKVKBelege (Mandant, BelID, Belegkennzeichen, Belegjahr, Belegnumme
 INSERT INTO KHKVKBelegePositionen (Mandant, BelPosID, BelID, Position, PosType, Artikelnummer, AuspraegungID, Mengeneinheit, Menge, MengeBasis, Einzelpreis, Gesamtpreis, Bezeichnung1) VALUES
   (1, 1, 1, 1, 1, 'A1000', 0, 'Stk', 20, 20, 0.90, 18.00, 'Schraube M6'), (1, 2, 1, 2, 1, 'A2000', 2, 'Stk', 2, 2, 14.75, 29.50, 'T-Shirt');
 SELECT setval('belegrowversion', 1);
+
+-- Open case positions: a purchase order of A1000 (ordered 10, delivered 7, returned 1) and a sales
+-- order of A1000 (6 ordered), for the stock preview's expected and reserved quantities.
+INSERT INTO KHKEKVorgaenge VALUES (1, 1, 0);
+INSERT INTO KHKEKVorgaengePositionen VALUES (1, 1, 1, 'A1000', 0, 10, 7, 0, 1, 0);
+INSERT INTO KHKVKVorgaenge VALUES (1, 1, 0);
+INSERT INTO KHKVKVorgaengePositionen VALUES (1, 1, 1, 'A1000', 0, 6, 0, 0, 0, 0);
