@@ -202,31 +202,29 @@ namespace Sagede.OfficeLine.Wawi.BelegEngine
 
         public bool Load(int handle)
         {
-            using (var reader = Connection.Sql("SELECT B.*, A.Bezeichnung AS Artname FROM " + Tables + "Belege B JOIN " + Tables + "Belegarten A ON A.Kennzeichen=B.Belegkennzeichen WHERE B.Mandant=@p0 AND B.BelID=@p1", mandant.Id, handle).ExecuteReader())
-            {
-                if (!reader.Read()) return false;
-                UserProperties = new UserDefinedFieldCollection(mandant, Tables + "Belege");
-                Daten.Read(reader["Daten"] as string, this, UserProperties, null);
-                Handle = handle;
-                Kennzeichen = (string)reader["Belegkennzeichen"];
-                Belegart = new BelegartInfo { Bezeichnung = reader["Artname"] as string };
-                Belegnummer = (int)reader["Belegnummer"];
-                Belegjahr = (short)reader["Belegjahr"];
-                Belegdatum = (DateTime)reader["Belegdatum"];
-                A0Konto = (string)reader["A0Konto"];
-                VorgangsHandle = (int)reader["VorID"];
-                HandleReferenzbeleg = (int)reader["ReferenzBelID"];
-                Referenznummer = reader["Referenznummer"] as string;
-                Referenzzeichen = reader["Referenzzeichen"] as string;
-                Speicherstatus = (BelegSpeicherstatus)(short)reader["SaveStatus"];
-                Status = (BelegDruckstatus)(short)reader["Druckstatus"];
-                VKAngebotsstatus = (Angebotsstatus)(short)reader["Angebotsstatus"];
-                VKBelegHandleVorverkaufsbeleg = (int)reader["Vorverkaufsbeleg"];
-                Liefertermin = (DateTime)reader["Liefertermin"];
-                Nettobetrag = (decimal)reader["Nettobetrag"];
-                Bruttobetrag = (decimal)reader["Bruttobetrag"];
-                BelegRowVersion = (long)reader["RowVersion"];
-            }
+            var row = Connection.Rows("SELECT B.*, A.Bezeichnung AS Artname FROM " + Tables + "Belege B JOIN " + Tables + "Belegarten A ON A.Kennzeichen=B.Belegkennzeichen WHERE B.Mandant=@p0 AND B.BelID=@p1", mandant.Id, handle).FirstOrDefault();
+            if (row == null) return false;
+            UserProperties = new UserDefinedFieldCollection(mandant, Tables + "Belege");
+            Daten.Read(row["Daten"] as string, this, UserProperties, null);
+            Handle = handle;
+            Kennzeichen = (string)row["Belegkennzeichen"];
+            Belegart = new BelegartInfo { Bezeichnung = row["Artname"] as string };
+            Belegnummer = (int)row["Belegnummer"];
+            Belegjahr = (short)row["Belegjahr"];
+            Belegdatum = (DateTime)row["Belegdatum"];
+            A0Konto = (string)row["A0Konto"];
+            VorgangsHandle = (int)row["VorID"];
+            HandleReferenzbeleg = (int)row["ReferenzBelID"];
+            Referenznummer = row["Referenznummer"] as string;
+            Referenzzeichen = row["Referenzzeichen"] as string;
+            Speicherstatus = (BelegSpeicherstatus)(short)row["SaveStatus"];
+            Status = (BelegDruckstatus)(short)row["Druckstatus"];
+            VKAngebotsstatus = (Angebotsstatus)(short)row["Angebotsstatus"];
+            VKBelegHandleVorverkaufsbeleg = (int)row["Vorverkaufsbeleg"];
+            Liefertermin = (DateTime)row["Liefertermin"];
+            Nettobetrag = (decimal)row["Nettobetrag"];
+            Bruttobetrag = (decimal)row["Bruttobetrag"];
+            BelegRowVersion = (long)row["RowVersion"];
             foreach (var line in BelegPosition.LoadAll(this)) Positionen.Add(line);
             return true;
         }
@@ -530,28 +528,27 @@ namespace Sagede.OfficeLine.Wawi.BelegEngine
         internal static IEnumerable<BelegPosition> LoadAll(Beleg beleg)
         {
             var lines = new List<BelegPosition>();
-            using (var reader = beleg.mandant.Connection.Sql("SELECT * FROM " + beleg.Tables + "BelegePositionen WHERE Mandant=@p0 AND BelID=@p1 ORDER BY Position", beleg.mandant.Id, beleg.Handle).ExecuteReader())
-                while (reader.Read())
-                {
-                    var line = new BelegPosition(beleg);
-                    line.UserProperties = new UserDefinedFieldCollection(beleg.mandant, beleg.Tables + "BelegePositionen");
-                    lines.Add(line);
-                    Daten.Read(reader["Daten"] as string, line, line.UserProperties, line.Lagerplatz);
-                    line.Handle = (int)reader["BelPosID"];
-                    line.VorgangspositionsHandle = (int)reader["VorPosID"];
-                    line.Positionstyp = (Positionstyp)(short)reader["PosType"];
-                    line.HandleReferenz = (int)reader["HandleReferenz"];
-                    line.Artikelnummer = reader["Artikelnummer"] as string;
-                    line.AuspraegungsHandle = (int)reader["AuspraegungID"];
-                    line.Mengeneinheit = reader["Mengeneinheit"] as string;
-                    line.Menge = (decimal)reader["Menge"];
-                    line.MengeBasis = (decimal)reader["MengeBasis"];
-                    line.Einzelpreis = (decimal)reader["Einzelpreis"];
-                    line.Rabatt = (decimal)reader["Rabatt"];
-                    line.Gesamtpreis = (decimal)reader["Gesamtpreis"];
-                    line.Bezeichnung1 = reader["Bezeichnung1"] as string;
-                    line.VorgangspositionsReferenzen.Add(new BelegVorgangspositionsReferenz { Menge = line.Menge, MengeBasis = line.MengeBasis });
-                }
+            foreach (var row in beleg.mandant.Connection.Rows("SELECT * FROM " + beleg.Tables + "BelegePositionen WHERE Mandant=@p0 AND BelID=@p1 ORDER BY Position", beleg.mandant.Id, beleg.Handle))
+            {
+                var line = new BelegPosition(beleg);
+                line.UserProperties = new UserDefinedFieldCollection(beleg.mandant, beleg.Tables + "BelegePositionen");
+                Daten.Read(row["Daten"] as string, line, line.UserProperties, line.Lagerplatz);
+                line.Handle = (int)row["BelPosID"];
+                line.VorgangspositionsHandle = (int)row["VorPosID"];
+                line.Positionstyp = (Positionstyp)(short)row["PosType"];
+                line.HandleReferenz = (int)row["HandleReferenz"];
+                line.Artikelnummer = row["Artikelnummer"] as string;
+                line.AuspraegungsHandle = (int)row["AuspraegungID"];
+                line.Mengeneinheit = row["Mengeneinheit"] as string;
+                line.Menge = (decimal)row["Menge"];
+                line.MengeBasis = (decimal)row["MengeBasis"];
+                line.Einzelpreis = (decimal)row["Einzelpreis"];
+                line.Rabatt = (decimal)row["Rabatt"];
+                line.Gesamtpreis = (decimal)row["Gesamtpreis"];
+                line.Bezeichnung1 = row["Bezeichnung1"] as string;
+                line.VorgangspositionsReferenzen.Add(new BelegVorgangspositionsReferenz { Menge = line.Menge, MengeBasis = line.MengeBasis });
+                lines.Add(line);
+            }
             return lines;
         }
 

@@ -91,6 +91,8 @@ namespace Sagede.OfficeLine.Data
         }
         internal object Scalar(string sql, params object[] values) { using (var reader = (GenericReader)Sql(sql, values).ExecuteReader()) return reader.Read() && !(reader[0] is DBNull) ? reader[0] : null; }
         internal int Execute(string sql, params object[] values) => Sql(sql, values).ExecuteNonQuery();
+        /// <summary>All rows, read before anything else runs on the connection; columns by name in any case.</summary>
+        internal List<Dictionary<string, object>> Rows(string sql, params object[] values) => GenericRecordset.Rows((GenericReader)Sql(sql, values).ExecuteReader());
 
         /// <summary>Runs a host write inside the caller's transaction, or in its own.</summary>
         internal T Run<T>(Func<T> write)
@@ -150,11 +152,14 @@ namespace Sagede.OfficeLine.Data
 
     public sealed class GenericRecordset : IGenericRecordset
     {
-        readonly List<Dictionary<string, object>> rows = new List<Dictionary<string, object>>();
+        readonly List<Dictionary<string, object>> rows;
         int position;
-        internal GenericRecordset(GenericReader reader)
+        internal GenericRecordset(GenericReader reader) { rows = Rows(reader); }
+        internal static List<Dictionary<string, object>> Rows(GenericReader reader)
         {
+            var rows = new List<Dictionary<string, object>>();
             using (reader) while (reader.Read()) rows.Add(reader.Columns.ToDictionary(column => column, column => reader[column], StringComparer.OrdinalIgnoreCase));
+            return rows;
         }
         internal int Count => rows.Count;
         public bool EOF => position >= rows.Count;
