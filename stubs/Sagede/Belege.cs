@@ -37,7 +37,7 @@ namespace Sagede.OfficeLine.Wawi.Basic
 
 namespace Sagede.OfficeLine.Wawi.BelegBasic
 {
-    public enum BelegDruckstatus { Unprinted = 0, Printed = 1 }
+    public enum BelegDruckstatus { Unprinted = 0 }
 
     public static class BelegVorgang
     {
@@ -296,7 +296,7 @@ namespace Sagede.OfficeLine.Wawi.BelegEngine
             if (isNew)
             {
                 Handle = Next("BelID", "Belege", "");
-                Belegnummer = Next("Belegnummer", "Belege", " AND Belegkennzeichen='" + Kennzeichen + "' AND Belegjahr=" + Belegjahr.ToString(CultureInfo.InvariantCulture));
+                Belegnummer = Next("Belegnummer", "Belege", " AND Belegkennzeichen=@p1 AND Belegjahr=@p2", Kennzeichen, Belegjahr);
             }
             else
             {
@@ -332,8 +332,8 @@ namespace Sagede.OfficeLine.Wawi.BelegEngine
 
         void LinkCase(int belId) => Connection.Execute("INSERT INTO " + Tables + "BelegeVorgaenge (Mandant, BelID, VorID) SELECT @p0, @p1, @p2 WHERE NOT EXISTS (SELECT 1 FROM " + Tables + "BelegeVorgaenge WHERE Mandant=@p0 AND BelID=@p1 AND VorID=@p2)", mandant.Id, belId, VorgangsHandle);
 
-        internal int Next(string column, string table, string filter) =>
-            Convert.ToInt32(Connection.Scalar("SELECT COALESCE(MAX(" + column + "),0)+1 FROM " + Tables + table + " WHERE Mandant=@p0" + filter, mandant.Id));
+        internal int Next(string column, string table, string filter, params object[] values) =>
+            Convert.ToInt32(Connection.Scalar("SELECT COALESCE(MAX(" + column + "),0)+1 FROM " + Tables + table + " WHERE Mandant=@p0" + filter, new object[] { mandant.Id }.Concat(values).ToArray()));
 
         /// <summary>The kind's effect per counter: GGx times GGxWirkung, for x of Bestellt, Geliefert, Berechnet, Retour.</summary>
         Dictionary<string, int> Effects()

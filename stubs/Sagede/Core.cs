@@ -71,7 +71,7 @@ namespace Sagede.Shared.RealTimeData.Common
         Concurrency = 412
     }
 
-    public enum DataActionResultMessageSeverity { Information, Warning, Error, Critical }
+    public enum DataActionResultMessageSeverity { Error, Critical }
 
     public class DataActionResultMessage
     {
@@ -159,7 +159,7 @@ namespace Sagede.Shared.RealTimeData.Common
 
 namespace Sagede.Shared.RealTimeData.Common.Enumerations
 {
-    public enum DataTypeSimple { String, Int, Decimal, Bool, DateTime }
+    public enum DataTypeSimple { Int }
 }
 
 namespace Sagede.OfficeLine.Shared.RealTimeData
