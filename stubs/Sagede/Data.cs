@@ -209,7 +209,7 @@ namespace Sagede.OfficeLine.Data
                 if (text[index] == '(') depth++;
                 else if (text[index] == ')' && --depth == 0) return index;
             }
-            throw new ArgumentException("Unbalanced parentheses in SQL.");
+            throw new ArgumentException("Unausgeglichene Klammern im SQL-Text.");
         }
 
         static string Converts(string text)
