@@ -394,7 +394,6 @@ namespace Sagede.OfficeLine.Wawi.BelegEngine
         public DateTime EKAlterLiefertermin { get; set; }
         public DateTime EKBestaetigterTermin { get; set; }
         public bool EKHatLieferavis { get; set; }
-        public bool IstDirtyLagerbuchung { get; set; }
         public int RahmenvertragsHandle { get; set; }
         public int RahmenvertragPositionsHandle { get; set; }
         public LagerplatzListe Lagerplatz { get; } = new LagerplatzListe();
@@ -483,7 +482,8 @@ namespace Sagede.OfficeLine.Wawi.BelegEngine
             Gesamtpreis = Math.Round(gross, 2) - RabattBetrag;
         }
 
-        public void SetIstDirtyLagerbuchung(bool value) { IstDirtyLagerbuchung = value; }
+        /// <summary>Document lines book no stock in this stand-in, so there is nothing to mark.</summary>
+        public void SetIstDirtyLagerbuchung(bool value) { }
 
         /// <summary>Assigns a sales contract: its price and discount, and with a plan position that position's open quantity. (0, 0) releases it.</summary>
         public bool RahmenvertragZuordnungManuell(int vertrag, int planPosition)
