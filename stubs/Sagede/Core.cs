@@ -226,9 +226,10 @@ namespace Sagede.Shared.RealTimeData.Core
                     sql += " AND \"" + match.Groups[1].Value + "\"" + (text.StartsWith("'") ? "::text " : " ") + match.Groups[2].Value + " @W" + values.Count;
                 }
             long limit = context.Count.GetValueOrDefault() > 0 ? context.Count.Value : config.FetchFactor;
-            if (limit > 0) sql += " LIMIT " + limit.ToString(CultureInfo.InvariantCulture);
+            if (limit > 0) sql += " LIMIT @Limit";
             var command = connection.CreateSqlStringCommand(sql, false);
             command.AppendInParameter("Mandant", typeof(short), context.Mandant.Id);
+            if (limit > 0) command.AppendInParameter("Limit", typeof(long), limit);
             for (int index = 0; index < values.Count; index++) command.AppendInParameter("W" + (index + 1), values[index].GetType(), values[index]);
             var rows = new RowSet();
             using (var reader = (Sagede.OfficeLine.Data.GenericReader)command.ExecuteReader())

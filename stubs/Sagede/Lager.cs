@@ -77,7 +77,8 @@ namespace Sagede.OfficeLine.Wawi.LagerEngine
 
         /// <summary>
         /// Books MengeLager from the stock row AbbuchBestand at von to the same article at nach:
-        /// one booking row under the job's id, the stock row lowered, the target's stock raised.
+        /// one booking row under the job's id, the stock row lowered, and the target's row of the same
+        /// receipt and price raised, else a new row with them and the source row's receipt date.
         /// </summary>
         public bool Save(ref Lagerplatz von, ref Lagerplatz nach, LagerJob job, bool a, bool b, bool c, bool d, bool e)
         {
@@ -97,11 +98,13 @@ namespace Sagede.OfficeLine.Wawi.LagerEngine
                     mandant.Id, job.Id, Artikelnummer, AuspraegungsHandle, source, target, MengeLager, MengeBasis, Referenz, Lagerbewegungsart.Bewegungsart, Bewegungsdatum, Einzelpreis);
                 connection.Execute("UPDATE KHKLagerplatzbestaende SET Bestand=Bestand-@p2 WHERE Mandant=@p0 AND BestandsID=@p1", mandant.Id, AbbuchBestand.BestandsHandle, AbbuchBestand.Abbuchmenge);
                 if (connection.Execute(@"UPDATE KHKLagerplatzbestaende SET Bestand=Bestand+@p4 WHERE Mandant=@p0 AND BestandsID=(SELECT MIN(BestandsID) FROM KHKLagerplatzbestaende
-                        WHERE Mandant=@p0 AND PlatzID=@p1 AND Artikelnummer=@p2 AND AuspraegungID=@p3 AND COALESCE(IDSchwebendeBuchung,0)=0 AND COALESCE(PickPosID,0)=0)",
-                        mandant.Id, target, Artikelnummer, AuspraegungsHandle, MengeLager) == 0)
+                        WHERE Mandant=@p0 AND PlatzID=@p1 AND Artikelnummer=@p2 AND AuspraegungID=@p3 AND Zugangskennung IS NOT DISTINCT FROM @p5 AND Einzelpreis=@p6
+                          AND COALESCE(IDSchwebendeBuchung,0)=0 AND COALESCE(PickPosID,0)=0)",
+                        mandant.Id, target, Artikelnummer, AuspraegungsHandle, MengeLager, Zugangskennung, Einzelpreis) == 0)
                     connection.Execute(@"INSERT INTO KHKLagerplatzbestaende (Mandant, BestandsID, PlatzID, Artikelnummer, AuspraegungID, Bestand, Zugangskennung, Einzelpreis, Eingangsdatum)
-                        SELECT @p0, COALESCE(MAX(BestandsID),0)+1, @p1, @p2, @p3, @p4, @p5, @p6, @p7 FROM KHKLagerplatzbestaende WHERE Mandant=@p0",
-                        mandant.Id, target, Artikelnummer, AuspraegungsHandle, MengeLager, Zugangskennung, Einzelpreis, Bewegungsdatum);
+                        SELECT @p0, COALESCE(MAX(BestandsID),0)+1, @p1, @p2, @p3, @p4, @p5, @p6, (SELECT Eingangsdatum FROM KHKLagerplatzbestaende WHERE Mandant=@p0 AND BestandsID=@p7)
+                        FROM KHKLagerplatzbestaende WHERE Mandant=@p0",
+                        mandant.Id, target, Artikelnummer, AuspraegungsHandle, MengeLager, Zugangskennung, Einzelpreis, AbbuchBestand.BestandsHandle);
                 return true;
             });
         }

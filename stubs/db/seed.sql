@@ -36,7 +36,7 @@ INSERT INTO KHKArtikel (Mandant, Artikelnummer, Bezeichnung1, Basismengeneinheit
   (1, 'A2000', 'T-Shirt', 'Stk', 'Stk', 'Pak', NULL, 1, 10, 0, 0, 0, 0, 0, 12.50, 5.00),
   (1, 'A3000', 'Kabel', 'm', 'Rol', NULL, NULL, 50, 0, 0, 2, 2, 0, 0, 2.00, 0.80),
   (1, 'A4000', 'Chargenware', 'kg', 'kg', NULL, NULL, 1, 0, 0, 2, 2, 0, 3, 9.00, 4.00);
-INSERT INTO KHKArtikelVarianten VALUES (1, 'A1000', 0, NULL, 250, 240), (1, 'A2000', 0, NULL, 30, 30), (1, 'A2000', 1, 'Größe S', 12, 10),
+INSERT INTO KHKArtikelVarianten VALUES (1, 'A1000', 0, NULL, 17, 11), (1, 'A2000', 0, NULL, 30, 30), (1, 'A2000', 1, 'Größe S', 12, 10),
   (1, 'A2000', 2, 'Größe M', 18, 18), (1, 'A3000', 0, NULL, 3, 3), (1, 'A4000', 0, NULL, 5, 5);
 INSERT INTO KHKArtikelKunden VALUES (1, 'D10001', 'A2000', 1, 'SCH-TS-S', 'Shirt S', NULL, 11.00, 10);
 

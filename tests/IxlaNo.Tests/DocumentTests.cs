@@ -9,7 +9,7 @@ namespace IxlaNo.Tests
     public class DocumentTests : HostTest
     {
         internal const string SalesOrder = @"{""Kennzeichen"":""VVA"",""A0Konto"":""D10000"",""Belegdatum"":""2026-12-10"",""Projektnummer"":""P100"",""ZKDBezeichnung"":""30 Tage netto"",
-            ""A1AdressNummer"":4,""Referenznummer"":""K-4711"",""CustomFields"":[{""Name"":""USER_Kampagne"",""Value"":""Winter""}],""Positionen"":[
+            ""A1AdressNummer"":4,""A1Name2"":""Tor 3"",""A2Konto"":""D10001"",""Referenznummer"":""K-4711"",""CustomFields"":[{""Name"":""USER_Kampagne"",""Value"":""Winter""}],""Positionen"":[
             {""Typ"":""Gruppe"",""Bezeichnung"":""Kleinteile""},{""Artikelnummer"":""A1000"",""Menge"":20,""Lager"":[{""PlatzId"":101,""Menge"":20}]},
             {""Artikelnummer"":""A2000"",""AuspraegungsHandle"":2,""Menge"":3,""Einzelpreis"":12},{""Typ"":""Zwischensumme"",""Bezeichnung"":""Summe"",""Rabatt"":10},
             {""Typ"":""Text"",""Bezeichnung"":""Lieferung frei Haus""}]}";
@@ -25,6 +25,7 @@ namespace IxlaNo.Tests
             Assert.Equal(new object[] { "Gruppe", "Artikel", "Artikel", "Zwischensumme", "Text" }, Lines(order).Select(line => line["Typ"]));
             Assert.Equal(101, ((DataContainerSet)Lines(order)[1]["Lager"])[0]["PlatzId"]);
             Assert.Equal("P100", order["Projektnummer"]);
+            Assert.Equal(new object[] { "Müller GmbH", "Tor 3", "Industriestraße 5", "22113", "Ringstraße 7" }, new[] { order["A1Name1"], order["A1Name2"], order["A1Strasse"], order["A1Postleitzahl"], order["A2Strasse"] });
             Assert.Equal(1L, Scalar("SELECT COUNT(*) FROM KHKVKBelege WHERE BelID=" + order["Handle"] + " AND SaveStatus=2 AND Daten LIKE '%Winter%'"));
         }
 
@@ -87,6 +88,7 @@ namespace IxlaNo.Tests
         [InlineData("PurchaseDocumentService", "{\"Kennzeichen\":\"VVA\",\"A0Konto\":\"K70000\"}", "Kennzeichen und A0Konto")]
         [InlineData("SalesDocumentService", "{\"Kennzeichen\":\"VVA\",\"A0Konto\":\"D99999\",\"Positionen\":[{\"Artikelnummer\":\"A1000\"}]}", "Belegart oder das Konto")]
         [InlineData("SalesDocumentService", "{\"Kennzeichen\":\"VVA\",\"A0Konto\":\"D10000\",\"Positionen\":[{\"Artikelnummer\":\"X9\"}]}", "Artikel oder die Ausprägung")]
+        [InlineData("SalesDocumentService", "{\"Kennzeichen\":\"VVA\",\"A0Konto\":\"D10000\",\"A1AdressNummer\":10,\"Positionen\":[{\"Artikelnummer\":\"A1000\"}]}", "Lieferanschrift nicht zuordnen")]
         [InlineData("SalesDocumentService", "{\"Kennzeichen\":\"VVA\",\"A0Konto\":\"D10000\",\"Positionen\":[{\"Artikelnummer\":\"A1000\"},{\"Typ\":\"Zwischensumme\",\"Bezeichnung\":\"S\",\"Rabatt\":101}]}", "Rabatt ist nur auf Zwischensummen")]
         [InlineData("SalesDocumentService", "{\"Kennzeichen\":\"VVA\",\"A0Konto\":\"D10000\",\"CustomFields\":[{\"Name\":\"USER_Fehlt\",\"Value\":1}],\"Positionen\":[{\"Artikelnummer\":\"A1000\"}]}", "kennt das benutzerdefinierte Feld")]
         [InlineData("PurchaseDocumentService", "{\"Kennzeichen\":\"EBB\",\"A0Konto\":\"K70000\",\"Positionen\":[{\"Artikelnummer\":\"A1000\",\"RahmenvertragsHandle\":3,\"RahmenvertragPositionsHandle\":2}]}", "Sage-Rahmenvertragslizenz")]

@@ -30,6 +30,13 @@ namespace IxlaNo.Tests
         }
 
         [Fact]
+        public void ContactIsListedOnceWithTheLowestAccountOfItsAddress()
+        {
+            Scalar("INSERT INTO KHKKontokorrent (Mandant, Kto, KtoArt, Adresse) VALUES (1, 'K70001', 'K', 1)");
+            Assert.Equal("D10000", List("strAnsprechpartnersucheIxlaNo").Single(row => row.KeyValue == "MQ==")["Kto"]);
+        }
+
+        [Fact]
         public void InvoiceAddressHitIsReadByItsKey()
         {
             var hit = List("strRechnungsadresssucheIxlaNo", "Kto = 'D10004'").Single();

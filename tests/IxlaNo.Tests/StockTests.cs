@@ -15,6 +15,10 @@ namespace IxlaNo.Tests
             Assert.Equal(2L, System.Convert.ToInt64(result["AnzahlBuchungen"]));
             Assert.Equal(new object[] { 12m, 2m, 5m, 15m }, new[] { result["QuellbestandVorher"], result["QuellbestandNachher"], result["ZielbestandVorher"], result["ZielbestandNachher"] });
             Assert.Equal(2m, Scalar("SELECT Bestand FROM KHKLagerplatzbestaende WHERE BestandsID=2"));
+            // Moved back, each quantity returns to the row of its own receipt and price.
+            Ok("WarehouseTransferService", "POST", body: "{\"QuellPlatzID\":102,\"ZielPlatzID\":101,\"Artikelnummer\":\"A1000\",\"Menge\":10,\"AufrufId\":\"T-2\"}");
+            Assert.Equal("101 Z1 4, 101 Z2 8, 102 Z3 5", Scalar(@"SELECT string_agg(PlatzID || ' ' || Zugangskennung || ' ' || Bestand::int, ', ' ORDER BY PlatzID, Eingangsdatum)
+                FROM KHKLagerplatzbestaende WHERE Artikelnummer='A1000' AND Bestand>0"));
         }
 
         [Fact]
@@ -54,7 +58,7 @@ namespace IxlaNo.Tests
         public void StockPreviewReportsStockUnitsExpectedAndReservedQuantities()
         {
             var preview = Ok("StockPreview", "POST", body: "{\"Artikelnummer\":\"A1000\"}");
-            Assert.Equal(new object[] { 250m, 240m, "Stk", "Stk", 4m, 6m }, new[] { preview["Bestand"], preview["VerfuegbarerBestand"],
+            Assert.Equal(new object[] { 17m, 11m, "Stk", "Stk", 4m, 6m }, new[] { preview["Bestand"], preview["VerfuegbarerBestand"],
                 preview["Basismengeneinheit"], preview["Lagermengeneinheit"], preview["ErwarteteMenge"], preview["ReservierteMenge"] });
         }
 
