@@ -18,10 +18,10 @@ using Sagede.OfficeLine.Wawi.Tools;
 namespace Sagede.OfficeLine.Wawi.Tools
 {
     /// <summary>The direction: every sales name is 4000 (tables KHKVK...), purchase is KHKEK....</summary>
-    public enum Erfassungsart { Verkauf = 4000, VKBelegerfassung = 4000, VKAngebot = 4000, Angebot = 4000, Einkauf = 5000 }
+    public enum Erfassungsart { Verkauf = 4000, VKBelegerfassung = 4000, Angebot = 4000, Einkauf = 5000 }
 
     /// <summary>Why the engine refused something.</summary>
-    public sealed class SageErrors
+    public sealed class EngineErrors
     {
         readonly List<string> messages = new List<string>();
         internal void Add(string message) { messages.Add(message); }
@@ -55,7 +55,7 @@ namespace Sagede.OfficeLine.Wawi.BelegEngine
     /// <summary>The saved state is 2 under every name the callers use (SaveStatus 2).</summary>
     public enum BelegSpeicherstatus { Neu = 0, Aktiv = 1, Gebucht = 2, Saved = 2, Bestehend = 2, Abgeschlossen = 2, Fixiert = 3 }
     public enum Positionstyp { Artikel = 1, Artikelposition = 1, Text = 2, Gruppe = 3, Zwischensumme = 4 }
-    public enum Angebotsstatus { Offen = 0, Gedruckt = 1, Confirmed = 1, Angenommen = 2, Ordered = 2 }
+    public enum Angebotsstatus { Gedruckt = 1, Angenommen = 2 }
     public enum ArtikelMengenart { ME1 = 0, Basismenge = 0, ME2 = 1, Handelsverpackung = 1, VKVerpackung = 2, LagerMengeneinheit = 3 }
 
     public static class PeriodenWert
@@ -163,7 +163,7 @@ namespace Sagede.OfficeLine.Wawi.BelegEngine
         public int A1AnsprechpartnerHandle { get; set; }
         public BelegPositionen Positionen { get; } = new BelegPositionen();
         public UserDefinedFieldCollection UserProperties { get; private set; }
-        public SageErrors Errors { get; } = new SageErrors();
+        public EngineErrors Errors { get; } = new EngineErrors();
         /// <summary>The licence for framework contracts is not part of this stand-in: always false.</summary>
         public bool HatLicenseRahmenvertrag => false;
         public bool IstRavBelegartWirkungPositiv() => sales && (Kennzeichen == "VVA" || Kennzeichen == "VSS");

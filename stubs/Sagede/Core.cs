@@ -193,7 +193,7 @@ namespace Sagede.OfficeLine.Shared
     {
         /// <summary>Quantity times factor, rounded to the given decimals.</summary>
         public static decimal Transform(decimal menge, decimal faktor, bool runden, short nachkommastellen, int modus) =>
-            runden ? Math.Round(menge * faktor, nachkommastellen, MidpointRounding.AwayFromZero) : menge * faktor;
+            Math.Round(menge * faktor, nachkommastellen, MidpointRounding.AwayFromZero);
     }
 }
 

@@ -12,7 +12,7 @@ using NpgsqlTypes;
 namespace Sagede.OfficeLine.Data
 {
     /// <summary>Every kind means plain SQL text.</summary>
-    public enum GenericCommandType { Text = 1, SqlStringStatement = 1, SqlString = 1, Sql = 1 }
+    public enum GenericCommandType { Text = 1, SqlStringStatement = 1, SqlString = 1 }
 
     public interface IGenericConnection
     {
@@ -108,8 +108,7 @@ namespace Sagede.OfficeLine.Data
     {
         static readonly Dictionary<Type, NpgsqlDbType> Types = new Dictionary<Type, NpgsqlDbType> {
             [typeof(short)] = NpgsqlDbType.Smallint, [typeof(int)] = NpgsqlDbType.Integer, [typeof(long)] = NpgsqlDbType.Bigint,
-            [typeof(string)] = NpgsqlDbType.Text, [typeof(decimal)] = NpgsqlDbType.Numeric, [typeof(DateTime)] = NpgsqlDbType.Timestamp,
-            [typeof(bool)] = NpgsqlDbType.Boolean, [typeof(byte[])] = NpgsqlDbType.Bytea, [typeof(double)] = NpgsqlDbType.Double };
+            [typeof(string)] = NpgsqlDbType.Text, [typeof(decimal)] = NpgsqlDbType.Numeric, [typeof(DateTime)] = NpgsqlDbType.Timestamp };
         readonly GenericConnection connection;
         readonly string sql;
         readonly List<NpgsqlParameter> parameters = new List<NpgsqlParameter>();
@@ -170,16 +169,16 @@ namespace Sagede.OfficeLine.Data
 
     /// <summary>
     /// T-SQL to PostgreSQL, on a copy with literals and comments masked: R1 EXEC batch to a
-    /// function call, R2 table hints dropped, R4 [name] quoted, R5 CONVERT to CAST, R6 APPLY to
-    /// LATERAL, R3 leading TOP to LIMIT.
+    /// function call, R2 table hints dropped, R4 [name] quoted, R5 CONVERT to CAST, R6 OUTER APPLY
+    /// to LATERAL, R3 leading TOP to LIMIT.
     /// </summary>
     internal static class TSql
     {
-        const string Hint = "(?:NOLOCK|UPDLOCK|HOLDLOCK|ROWLOCK|PAGLOCK|TABLOCK|TABLOCKX|XLOCK|READPAST|READCOMMITTED|READUNCOMMITTED|REPEATABLEREAD|SERIALIZABLE|NOWAIT)";
+        const string Hint = "(?:UPDLOCK|HOLDLOCK)";
         static readonly Regex Masked = new Regex(@"'(?:[^']|'')*'|""[^""]*""|--[^\n]*|/\*.*?\*/", RegexOptions.Singleline);
         static readonly Regex Batch = new Regex(@"^\s*DECLARE\s+@(\w+)\s+\w+\s*;\s*EXEC(?:UTE)?\s+@\1\s*=\s*([\w.]+)\s+(.*?)\s*;\s*SELECT\s+@\1\s+AS\s+(\w+)\s*;?\s*$", RegexOptions.Singleline | RegexOptions.IgnoreCase);
         static readonly Regex Hints = new Regex(@"\s*\bWITH\s*\(\s*" + Hint + @"(?:\s*,\s*" + Hint + @")*\s*\)", RegexOptions.IgnoreCase);
-        static readonly Regex Top = new Regex(@"^\s*SELECT\s+TOP\s*(?:\(\s*(\d+|@\w+)\s*\)|(\d+|@\w+))", RegexOptions.IgnoreCase);
+        static readonly Regex Top = new Regex(@"^\s*SELECT\s+TOP\s*\(\s*(\d+)\s*\)", RegexOptions.IgnoreCase);
 
         internal static string Rewrite(string sql)
         {
@@ -194,11 +193,10 @@ namespace Sagede.OfficeLine.Data
             text = Hints.Replace(text, "");
             text = Regex.Replace(text, @"\[(\w+)\]", match => "\"" + match.Groups[1].Value.ToLowerInvariant() + "\"");
             text = Converts(text);
-            text = Regex.Replace(text, @"\bCROSS\s+APPLY\b", "CROSS JOIN LATERAL", RegexOptions.IgnoreCase);
             text = OuterApply(text);
             Match top = Top.Match(text);
             if (top.Success)
-                text = "SELECT" + text.Substring(top.Length).TrimEnd().TrimEnd(';') + " LIMIT " + (top.Groups[1].Success ? top.Groups[1].Value : top.Groups[2].Value);
+                text = "SELECT" + text.Substring(top.Length).TrimEnd().TrimEnd(';') + " LIMIT " + top.Groups[1].Value;
             return Regex.Replace(text, "\u0001(\\d+)\u0002", match => saved[int.Parse(match.Groups[1].Value, CultureInfo.InvariantCulture)]);
         }
 
@@ -225,22 +223,8 @@ namespace Sagede.OfficeLine.Data
             return text;
         }
 
-        static string PgType(string type)
-        {
-            Match sized = Regex.Match(type, @"^n?(var)?char\s*(?:\(\s*(\w+)\s*\))?$", RegexOptions.IgnoreCase);
-            if (sized.Success)
-                return sized.Groups[2].Value.Equals("max", StringComparison.OrdinalIgnoreCase) ? "text"
-                    : (sized.Groups[1].Success ? "varchar(" : "char(") + (sized.Groups[2].Success ? sized.Groups[2].Value : "30") + ")";
-            switch (type.ToLowerInvariant())
-            {
-                case "datetime": case "datetime2": case "smalldatetime": return "timestamp";
-                case "tinyint": case "bit": return "smallint";
-                case "money": return "numeric(19,4)";
-                case "float": return "double precision";
-                case "uniqueidentifier": return "uuid";
-                default: return type;
-            }
-        }
+        /// <summary>The only target type in the project's SQL is nvarchar(n), which is varchar(n) here.</summary>
+        static string PgType(string type) => Regex.Replace(type, @"^nvarchar\b", "varchar", RegexOptions.IgnoreCase);
 
         static string OuterApply(string text)
         {

@@ -73,7 +73,7 @@ namespace Sagede.OfficeLine.Wawi.LagerEngine
         public string Referenz { get; set; }
         public LagerEinzelbestand AbbuchBestand { get; set; }
         public LagerbewegungsartInfo Lagerbewegungsart { get; } = new LagerbewegungsartInfo();
-        public SageErrors Errors { get; } = new SageErrors();
+        public EngineErrors Errors { get; } = new EngineErrors();
 
         /// <summary>
         /// Books MengeLager from the stock row AbbuchBestand at von to the same article at nach:

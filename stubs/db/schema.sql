@@ -12,30 +12,27 @@ CREATE OPERATOR tsql.+ (LEFTARG = text, RIGHTARG = text, FUNCTION = pg_catalog.t
 CREATE FUNCTION tsql.db_name() RETURNS text LANGUAGE sql STABLE AS 'SELECT current_database()::text';
 CREATE FUNCTION tsql.serverproperty(name text) RETURNS text LANGUAGE sql STABLE AS $$
   SELECT CASE lower(name)
-    WHEN 'servername' THEN coalesce(host(inet_server_addr()) || ':' || inet_server_port(), 'localhost')
-    WHEN 'machinename' THEN coalesce(host(inet_server_addr()), 'localhost')
-    WHEN 'instancename' THEN current_setting('cluster_name') END $$;
+    WHEN 'servername' THEN coalesce(host(inet_server_addr()) || ':' || inet_server_port(), 'localhost') END $$;
 
 -- rowversion: 8 bytes, database-wide, new on every write.
 CREATE SEQUENCE tsql.rowversion_seq;
 CREATE FUNCTION tsql.next_rowversion() RETURNS bytea LANGUAGE sql AS $$SELECT int8send(nextval('tsql.rowversion_seq'))$$;
 CREATE FUNCTION tsql.touch_rowversion() RETURNS trigger LANGUAGE plpgsql AS $$BEGIN NEW."timestamp" := tsql.next_rowversion(); RETURN NEW; END$$;
 
--- sp_getapplock on advisory locks: 0 granted at once, 1 after waiting, -1 timeout, -3 deadlock,
--- -999 bad arguments. Timeout in ms; 0 tries once; NULL or below 0 waits for ever.
+-- sp_getapplock on transaction-scoped advisory locks: 0 granted at once, 1 after waiting, -1 timeout,
+-- -3 deadlock, -999 bad arguments. Timeout in ms; 0 tries once; NULL or below 0 waits for ever.
 CREATE FUNCTION sys.sp_getapplock(resource text, lockmode text, lockowner text DEFAULT 'Transaction',
-    locktimeout integer DEFAULT NULL, dbprincipal text DEFAULT NULL) RETURNS integer LANGUAGE plpgsql AS $$
+    locktimeout integer DEFAULT NULL) RETURNS integer LANGUAGE plpgsql AS $$
 DECLARE
   key bigint;
-  per_transaction boolean := lower(coalesce(lockowner, 'Transaction')) = 'transaction';
 BEGIN
   IF resource IS NULL OR lockmode IS NULL THEN RETURN -999; END IF;
   key := hashtextextended(resource, 0);
-  IF (per_transaction AND pg_try_advisory_xact_lock(key)) OR (NOT per_transaction AND pg_try_advisory_lock(key)) THEN RETURN 0; END IF;
+  IF pg_try_advisory_xact_lock(key) THEN RETURN 0; END IF;
   IF locktimeout = 0 THEN RETURN -1; END IF;
   BEGIN
     PERFORM set_config('lock_timeout', CASE WHEN locktimeout IS NULL OR locktimeout < 0 THEN '0' ELSE locktimeout || 'ms' END, true);
-    IF per_transaction THEN PERFORM pg_advisory_xact_lock(key); ELSE PERFORM pg_advisory_lock(key); END IF;
+    PERFORM pg_advisory_xact_lock(key);
     PERFORM set_config('lock_timeout', '0', true);
     RETURN 1;
   EXCEPTION

@@ -1,4 +1,4 @@
--- A small client 1 to try every job: users and rights, customers and a supplier with addresses,
+-- Seed data of the database stand-in: a small client 1 to try every job: users and rights, customers and a supplier with addresses,
 -- articles with variants and stock, price lists with tiers, document kinds, contracts, an offer.
 
 INSERT INTO OLBenutzer VALUES ('demo', 'Demo Benutzer', 0), ('gast', 'Gast ohne Rechte', 0), ('extern', 'Externer Benutzer', 0), ('Vertrieb', 'Gruppe Vertrieb', -1);

@@ -13,7 +13,7 @@ namespace IxlaNo.Tests
             Assert.Equal(41, System.Convert.ToInt32(created["Kategorie"]));
             Assert.Equal("D10000", created["Kto"]);
             Assert.Equal("Augsburg", created["Ort"]);
-            Assert.Equal("D10000." + created["Adresse"], Scalar("SELECT Verweis FROM KHKAdressenverweise WHERE Adresse=" + created["Adresse"]));
+            Assert.Equal("D10000." + created["Adresse"], Scalar("SELECT Verweis FROM KHKAdressenverweise WHERE Adresse=$1", created["Adresse"]));
         }
 
         [Fact]
@@ -49,7 +49,7 @@ namespace IxlaNo.Tests
         [Theory]
         [InlineData("POST", null, "{\"Hauptadresse\":1,\"Matchcode\":\"M\"}", "demo", DataActionResultStatus.ValidationFailed, "Name1, Matchcode")]
         [InlineData("POST", null, "{\"Hauptadresse\":1,\"Name1\":\"N\",\"Matchcode\":\"M\",\"Kategorie\":0}", "demo", DataActionResultStatus.ValidationFailed, "Adresskategorie 41")]
-        [InlineData("POST", null, "{\"Hauptadresse\":4,\"Name1\":\"N\",\"Matchcode\":\"M\"}", "demo", DataActionResultStatus.ValidationFailed, "keinem Sage-Konto")]
+        [InlineData("POST", null, "{\"Hauptadresse\":4,\"Name1\":\"N\",\"Matchcode\":\"M\"}", "demo", DataActionResultStatus.ValidationFailed, "Die Hauptadresse gehört zu keinem")]
         [InlineData("PUT", "4", "{\"Kategorie\":0}", "demo", DataActionResultStatus.ValidationFailed, "Adresskategorie 41")]
         [InlineData("PUT", "1", "{\"Name2\":\"x\"}", "demo", DataActionResultStatus.Forbidden, "können geändert werden")]
         [InlineData("DELETE", "1", null, "demo", DataActionResultStatus.Forbidden, "können gelöscht werden")]

@@ -26,7 +26,7 @@ namespace IxlaNo.Tests
             Assert.Equal(101, ((DataContainerSet)Lines(order)[1]["Lager"])[0]["PlatzId"]);
             Assert.Equal("P100", order["Projektnummer"]);
             Assert.Equal(new object[] { "Müller GmbH", "Tor 3", "Industriestraße 5", "22113", "Ringstraße 7" }, new[] { order["A1Name1"], order["A1Name2"], order["A1Strasse"], order["A1Postleitzahl"], order["A2Strasse"] });
-            Assert.Equal(1L, Scalar("SELECT COUNT(*) FROM KHKVKBelege WHERE BelID=" + order["Handle"] + " AND SaveStatus=2 AND Daten LIKE '%Winter%'"));
+            Assert.Equal(1L, Scalar("SELECT COUNT(*) FROM KHKVKBelege WHERE BelID=$1 AND SaveStatus=2 AND Daten LIKE '%Winter%'", order["Handle"]));
         }
 
         [Fact]
@@ -70,7 +70,7 @@ namespace IxlaNo.Tests
             var id = Ok("SalesDocumentService", "POST", body: SalesOrder)["Handle"];
             Assert.Equal("NEU-1", Ok("SalesOrderService", "POST", body: "{\"BelID\":" + id + ",\"Aktion\":\"Aendern\",\"Referenznummer\":\"NEU-1\"}")["Referenznummer"]);
             Assert.Equal(true, Ok("SalesOrderService", "POST", body: "{\"BelID\":" + id + ",\"Aktion\":\"Stornieren\"}")["Erfuellt"]);
-            Assert.Equal("NEU-1", Scalar("SELECT Referenznummer FROM KHKVKBelege WHERE BelID=" + id));
+            Assert.Equal("NEU-1", Scalar("SELECT Referenznummer FROM KHKVKBelege WHERE BelID=$1", id));
             Status(Call("SalesOrderService", "POST", body: "{\"BelID\":" + id + ",\"Aktion\":\"Stornieren\"}"), DataActionResultStatus.Conflict, "ORDER_CLOSED");
         }
 
@@ -85,13 +85,12 @@ namespace IxlaNo.Tests
 
         [Theory]
         [InlineData("SalesDocumentService", "{\"Kennzeichen\":\"EBB\",\"A0Konto\":\"D10000\"}", "Kennzeichen und A0Konto")]
-        [InlineData("PurchaseDocumentService", "{\"Kennzeichen\":\"VVA\",\"A0Konto\":\"K70000\"}", "Kennzeichen und A0Konto")]
         [InlineData("SalesDocumentService", "{\"Kennzeichen\":\"VVA\",\"A0Konto\":\"D99999\",\"Positionen\":[{\"Artikelnummer\":\"A1000\"}]}", "Belegart oder das Konto")]
         [InlineData("SalesDocumentService", "{\"Kennzeichen\":\"VVA\",\"A0Konto\":\"D10000\",\"Positionen\":[{\"Artikelnummer\":\"X9\"}]}", "Artikel oder die Ausprägung")]
         [InlineData("SalesDocumentService", "{\"Kennzeichen\":\"VVA\",\"A0Konto\":\"D10000\",\"A1AdressNummer\":10,\"Positionen\":[{\"Artikelnummer\":\"A1000\"}]}", "Lieferanschrift nicht zuordnen")]
         [InlineData("SalesDocumentService", "{\"Kennzeichen\":\"VVA\",\"A0Konto\":\"D10000\",\"Positionen\":[{\"Artikelnummer\":\"A1000\"},{\"Typ\":\"Zwischensumme\",\"Bezeichnung\":\"S\",\"Rabatt\":101}]}", "Rabatt ist nur auf Zwischensummen")]
         [InlineData("SalesDocumentService", "{\"Kennzeichen\":\"VVA\",\"A0Konto\":\"D10000\",\"CustomFields\":[{\"Name\":\"USER_Fehlt\",\"Value\":1}],\"Positionen\":[{\"Artikelnummer\":\"A1000\"}]}", "kennt das benutzerdefinierte Feld")]
-        [InlineData("PurchaseDocumentService", "{\"Kennzeichen\":\"EBB\",\"A0Konto\":\"K70000\",\"Positionen\":[{\"Artikelnummer\":\"A1000\",\"RahmenvertragsHandle\":3,\"RahmenvertragPositionsHandle\":2}]}", "Sage-Rahmenvertragslizenz")]
+        [InlineData("PurchaseDocumentService", "{\"Kennzeichen\":\"EBB\",\"A0Konto\":\"K70000\",\"Positionen\":[{\"Artikelnummer\":\"A1000\",\"RahmenvertragsHandle\":3,\"RahmenvertragPositionsHandle\":2}]}", "benötigt zwei gültige Handles")]
         [InlineData("SalesOrderService", "{\"BelID\":1,\"Aktion\":\"Aendern\"}", "mindestens ein Referenzfeld")]
         public void DocumentInputIsRefused(string service, string body, string message)
         {

@@ -54,13 +54,15 @@ namespace IxlaNo.Tests
             return result.Value as DataContainer;
         }
 
-        /// <summary>One value read straight from the test database.</summary>
-        protected object Scalar(string sql)
+        /// <summary>One value read straight from the test database; the values are bound as $1, $2, ….</summary>
+        protected object Scalar(string sql, params object[] values)
         {
             using (var connection = new NpgsqlConnection(ConnectionString))
             {
                 connection.Open();
-                return new NpgsqlCommand(sql, connection).ExecuteScalar();
+                var command = new NpgsqlCommand(sql, connection);
+                foreach (object value in values) command.Parameters.Add(new NpgsqlParameter { Value = value });
+                return command.ExecuteScalar();
             }
         }
 

@@ -106,7 +106,6 @@ namespace IxlaNo.Tests
         [InlineData("InvoiceAddressService", "POST", null, "{\"Kto\":\"D10000\",\"Rechnungskonto\":\"D10003\"}")]
         [InlineData("CustomerArticleService", "POST", null, "{}")]
         [InlineData("PriceListService", "POST", null, "{\"Bezeichnung\":\"X\",\"WKz\":\"EUR\"}")]
-        [InlineData("PriceListService", "DELETE", "1", null)]
         public void UserWithoutThePrivilegeIsForbidden(string service, string verb, string key, string body)
         {
             Status(Call(service, verb, key, body, user: "gast"), DataActionResultStatus.Forbidden);

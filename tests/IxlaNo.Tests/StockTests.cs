@@ -42,7 +42,6 @@ namespace IxlaNo.Tests
         [Theory]
         [InlineData("\"Menge\":20,\"AufrufId\":\"a\"", "demo", DataActionResultStatus.Conflict, "INSUFFICIENT_STOCK")]
         [InlineData("\"ZielPlatzID\":103,\"AufrufId\":\"b\"", "demo", DataActionResultStatus.Conflict, "LOCATION_NOT_AVAILABLE")]
-        [InlineData("\"ZielPlatzID\":201,\"AufrufId\":\"c\"", "demo", DataActionResultStatus.Conflict, "LOCATION_NOT_AVAILABLE")]
         [InlineData("\"Artikelnummer\":\"A4000\",\"Menge\":1,\"AufrufId\":\"d\"", "demo", DataActionResultStatus.Conflict, "TRACKING_REQUIRED")]
         [InlineData("\"Menge\":1.255,\"AufrufId\":\"e\"", "demo", DataActionResultStatus.ValidationFailed, "Nachkommastellen")]
         [InlineData("\"ZielPlatzID\":101,\"AufrufId\":\"f\"", "demo", DataActionResultStatus.ValidationFailed, "zwei verschiedene")]

@@ -91,7 +91,7 @@ namespace IxlaNo.Tests
             var edited = Done(sales, order[0], "Aendern", ",\"Liefertermin\":\"2027-01-10\"" + (sales ? "" : ",\"LieferantenBestaetigungsnummer\":\"AB-1\"")
                 + ",\"Positionen\":[{\"QuellBelPosID\":" + order[1] + ",\"Menge\":6}]");
             Assert.Equal(new object[] { new DateTime(2027, 1, 10), 6m, 6m }, new[] { edited["Liefertermin"], Line(edited)["Menge"], Line(edited)["OffenBasis"] });
-            if (!sales) Assert.Equal("AB-1", Scalar("SELECT Referenznummer FROM KHKEKBelege WHERE BelID=" + order[0]));
+            if (!sales) Assert.Equal("AB-1", Scalar("SELECT Referenznummer FROM KHKEKBelege WHERE BelID=$1", order[0]));
             Done(sales, order[0], "Uebernehmen", ",\"AufrufId\":\"L-1\"");
             Status(Step(sales, order[0], "Aendern", ",\"Liefertermin\":\"2027-01-11\""), DataActionResultStatus.Conflict, "ORDER_HAS_SUCCESSOR");
         }
