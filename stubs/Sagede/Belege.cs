@@ -600,18 +600,19 @@ namespace Sagede.OfficeLine.Wawi.BelegEngine
             if (article && VorgangspositionsHandle > 0) beleg.Count(effects, VorgangspositionsHandle, MengeBasis);
         }
 
-        /// <summary>Records the call-off; without a plan position it is booked on a new position of the contract.</summary>
+        /// <summary>Records the call-off; without a plan position it is booked on a new position of the contract, and the line keeps plan 0.</summary>
         void SaveCallOff()
         {
             if (Connection.Scalar("SELECT 1 FROM KHKRahmenvertragPosVorgaenge WHERE Mandant=@p0 AND Typ='VK' AND VorPosId=@p1", beleg.mandant.Id, VorgangspositionsHandle) != null) return;
-            if (RahmenvertragPositionsHandle <= 0)
+            int position = RahmenvertragPositionsHandle;
+            if (position <= 0)
             {
-                RahmenvertragPositionsHandle = Convert.ToInt32(Connection.Scalar("SELECT COALESCE(MAX(RavPosId),0)+1 FROM KHKRahmenvertragPositionen WHERE Mandant=@p0", beleg.mandant.Id));
+                position = Convert.ToInt32(Connection.Scalar("SELECT COALESCE(MAX(RavPosId),0)+1 FROM KHKRahmenvertragPositionen WHERE Mandant=@p0", beleg.mandant.Id));
                 Connection.Execute("INSERT INTO KHKRahmenvertragPositionen (Mandant, RahmenId, RavPosId, PosType, IstErledigt, Menge) VALUES (@p0, @p1, @p2, 1, 0, 0)",
-                    beleg.mandant.Id, RahmenvertragsHandle, RahmenvertragPositionsHandle);
+                    beleg.mandant.Id, RahmenvertragsHandle, position);
             }
             Connection.Execute("INSERT INTO KHKRahmenvertragPosVorgaenge (Mandant, Typ, VorPosId, RavPosId, Menge) VALUES (@p0, 'VK', @p1, @p2, @p3)",
-                beleg.mandant.Id, VorgangspositionsHandle, RahmenvertragPositionsHandle, Menge);
+                beleg.mandant.Id, VorgangspositionsHandle, position, Menge);
         }
     }
 

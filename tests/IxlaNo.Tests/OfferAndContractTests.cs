@@ -34,7 +34,8 @@ namespace IxlaNo.Tests
         public void CallOffWithoutAPlanPositionIsBookedOnANewContractPosition()
         {
             var line = ((DataContainerSet)Ok("SalesDocumentService", "POST", body: CallOff("A2000", 1, 5, 1))["Positionen"])[0];
-            Assert.Equal(1L, Scalar("SELECT COUNT(*) FROM KHKRahmenvertragPositionen P JOIN KHKRahmenvertragPosVorgaenge V ON V.RavPosId=P.RavPosId WHERE P.RahmenId=1 AND P.RavPosId=$1", line["RahmenvertragPositionsHandle"]));
+            Assert.Equal(0, line["RahmenvertragPositionsHandle"]);
+            Assert.Equal(1L, Scalar("SELECT COUNT(*) FROM KHKRahmenvertragPositionen P JOIN KHKRahmenvertragPosVorgaenge V ON V.RavPosId=P.RavPosId WHERE P.RahmenId=1 AND P.PosType=1 AND V.Menge=5"));
         }
 
         [Fact]

@@ -587,7 +587,10 @@ namespace IxlaNo.Documents
                     // Only a non-null number is written. Without one, the stored number stays.
                     if ( confirmationNumber != null ) SagePurchaseOrderConfirmation.SetNumber( document, confirmationNumber );
                     DateTime? delivery = Value<DateTime?>( input, "Liefertermin", null );
-                    if ( delivery.HasValue ) document.Liefertermin = delivery.Value;
+                    if ( delivery.HasValue ) {
+                        document.Liefertermin = delivery.Value.Date;
+                        document.Lieferwoche = CalendarWeekDIN1355.FromDate( document.Liefertermin ).ToInt32;
+                    }
                     var plans = input.GetChild<DataContainerSet>( "Positionen" );
                     bool changed = delivery.HasValue || confirmationNumber != null;
                     if ( plans != null ) {
@@ -739,17 +742,17 @@ WHERE R.Mandant=@Mandant AND R.Id=@Vertrag AND R.Typ='VK'
         }
 
         /// <summary>
-        /// Returns false when the line has no Vorgang position or no plan. Otherwise it checks that
-        /// the saved link points at this plan of this contract.
+        /// Returns false when the line has no Vorgang position. Otherwise it checks that the saved
+        /// link points at this contract, and at its plan when the line has one.
         /// </summary>
         bool SalesFrameworkLinkExists( BelegPosition line )
         {
-            if ( line.VorgangspositionsHandle <= 0 || line.RahmenvertragPositionsHandle <= 0 ) return false;
+            if ( line.VorgangspositionsHandle <= 0 ) return false;
             var command = Mandant.MainDevice.GenericConnection.CreateSqlStringCommand( @"
 SELECT 1 FROM KHKRahmenvertragPosVorgaenge AS V
 INNER JOIN KHKRahmenvertragPositionen AS P ON P.Mandant=V.Mandant AND P.RavPosId=V.RavPosId
 WHERE V.Mandant=@Mandant AND V.Typ='VK' AND V.VorPosId=@VorPos
-  AND V.RavPosId=@RavPos AND P.RahmenId=@Vertrag", false );
+  AND (@RavPos=0 OR V.RavPosId=@RavPos) AND P.RahmenId=@Vertrag", false );
             command.AppendInParameter( "Mandant", typeof( short ), Mandant.Id );
             command.AppendInParameter( "VorPos", typeof( int ), line.VorgangspositionsHandle );
             command.AppendInParameter( "RavPos", typeof( int ), line.RahmenvertragPositionsHandle );

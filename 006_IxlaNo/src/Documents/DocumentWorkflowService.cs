@@ -341,6 +341,7 @@ namespace IxlaNo.Documents
             if (delivery != DateTime.MinValue)
             {
                 order.Liefertermin = delivery.Date;
+                order.Lieferwoche = CalendarWeekDIN1355.FromDate(order.Liefertermin).ToInt32;
                 // Purchase lines with a confirmed supplier date keep their date.
                 var confirmedLines = new HashSet<int>();
                 // Confirmed lines are matched by QuellBelPosID against the order line handle.
