@@ -12,7 +12,6 @@ using Sagede.OfficeLine.Shared;
 using Sagede.OfficeLine.Shared.RealTimeData;
 using Sagede.OfficeLine.Wawi.LagerEngine;
 using Sagede.Shared.RealTimeData.Common;
-// IxlaNo/Stock/WarehouseTransferService.cs
 namespace IxlaNo.Stock
 {
     public sealed class WarehouseTransferService : DataServiceBase
