@@ -67,13 +67,13 @@ public sealed class DeliveryAddressService : DataServiceBase
             if (string.IsNullOrWhiteSpace(customer)) return Invalid("Die Hauptadresse gehört zu keinem Sage-Konto.");
 
             var address = Mandant.AdressManager.CreateAdresse(0);
-            address.AddNew(41);
+            address.AddNew(DeliveryCategory);
             Apply(data, address);
             if (!address.Update() || address.Handle <= 0)
                 return Invalid("Sage hat die Anlage der Lieferanschrift abgelehnt.");
             // Sage links sub-handles as owner.address inside the caller's transaction.
             var verweis = customer + "." + address.Handle.ToString(Invariant);
-            if (!address.UpdateLink(41, verweis, true))
+            if (!address.UpdateLink(DeliveryCategory, verweis, true))
                 return Invalid("Sage konnte die Lieferanschrift dem Hauptkonto nicht zuordnen.");
             connection.CommitTransaction();
             committed = true;

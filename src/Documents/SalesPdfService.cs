@@ -20,9 +20,9 @@ namespace IxlaNo.Documents
     public sealed class SalesPdfService : DataServiceBase
     {
         /// <summary>
-        /// 8 MiB, i.e. 8 × 1024 × 1024 bytes; matches the limit named in the error message below.
+        /// 8 MiB; matches the limit named in the error message below.
         /// </summary>
-        const int MaxPdfBytes = 8388608;
+        const int MaxPdfBytes = 8 * 1024 * 1024;
         static readonly TimeSpan CacheLifetime = TimeSpan.FromMinutes(60);
         static readonly CultureInfo Invariant = CultureInfo.InvariantCulture;
 
@@ -145,7 +145,7 @@ namespace IxlaNo.Documents
         {
             var parameters = new NamedParameters();
             parameters.Add(new NamedParameter("BelegHandle", id));
-            parameters.Add(new NamedParameter("Erfassungsart", 4000));
+            parameters.Add(new NamedParameter("Erfassungsart", (int)Erfassungsart.VKBelegerfassung));
             parameters.Add(new NamedParameter("FollowUpDontExecute", true));
             parameters.Add(new NamedParameter("SuppressNoDataMessage", true));
             parameters.Add(new NamedParameter("rpConnID", DataTypeSimple.Int));

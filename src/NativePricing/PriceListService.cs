@@ -124,9 +124,9 @@ namespace IxlaNo.NativePricing {
         }
         DataActionResult<DataContainer> Transaction(Func<DataActionResult<DataContainer>> action){
             var connection=Mandant.MainDevice.GenericConnection;connection.BeginTransaction();bool committed=false;
-            // Only status 200 commits; any other result or an exception rolls back everything done
-            // inside the action.
-            try{var result=action();if((int)result.Status==200){connection.CommitTransaction();committed=true;}return result;}
+            // Only a successful result commits; any other result or an exception rolls back
+            // everything done inside the action.
+            try{var result=action();if(result.Status==DataActionResultStatus.Success){connection.CommitTransaction();committed=true;}return result;}
             finally{if(!committed)connection.RollbackTransaction();}
         }
         bool CanWrite(){return Mandant.Security.ValidateUserPrivilegeUpdate("ediPreislistenstamm.Sage.Wawi",string.Empty,Mandant.Benutzer.Name,Mandant.Id);}
@@ -140,7 +140,7 @@ namespace IxlaNo.NativePricing {
             // unreadable.
             int id;if(request!=null && SageNumericKey.TryRead(request.Key,out id))return id;var typed=request as DataActionRequest<DataContainer>;return typed!=null && typed.Data!=null && SageNumericKey.TryRead(typed.Data.KeyValue,out id)?id:0;}
         static DataActionResult<DataContainer> Invalid(string message){return DataActionResult.ValidationFailed<DataContainer>(message,null,null);}
-        static DataActionResult<DataContainer> Conflict(){return new DataActionResult<DataContainer>{Status=(DataActionResultStatus)409};}
+        static DataActionResult<DataContainer> Conflict(){return new DataActionResult<DataContainer>{Status=DataActionResultStatus.Conflict};}
         public override DataActionResult<DataContainerSet> GetList(DataActionRequest request){return DataActionResult.NotFound<DataContainerSet>();}
         public override DataServiceExecuteResponse Execute(DataServiceExecuteRequest request){throw new NotSupportedException();}
     }

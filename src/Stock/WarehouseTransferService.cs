@@ -284,8 +284,7 @@ namespace IxlaNo.Stock
         private static DataActionResult<DataContainer> Invalid(string message) => DataActionResult.ValidationFailed<DataContainer>(message, null, null);
         private static DataActionResult<DataContainer> Conflict(string code,string message)
         {
-            // The status is set numerically to 409.
-            var result = new DataActionResult<DataContainer> { Status = (DataActionResultStatus)409 };
+            var result = new DataActionResult<DataContainer> { Status = DataActionResultStatus.Conflict };
             result.Messages.Add(new DataActionResultMessage { MessageCode=code,Message=message,Severity=DataActionResultMessageSeverity.Critical });
             return result;
         }
