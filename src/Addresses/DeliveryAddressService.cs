@@ -183,8 +183,7 @@ ORDER BY K.Kto", handle))
     {
         // Every endpoint, reads included, requires the update privilege on the address master for
         // the current user and Mandant.
-        var right = Mandant.Security.ValidateUserPrivilegeUpdate("ediAdressenstamm.Sage.System", string.Empty, Mandant.Benutzer.Name, Mandant.Id);
-        return right;
+        return Mandant.Security.ValidateUserPrivilegeUpdate("ediAdressenstamm.Sage.System", string.Empty, Mandant.Benutzer.Name, Mandant.Id);
     }
 
     /// <summary>

@@ -313,7 +313,7 @@ namespace IxlaNo.Documents
                     // is accepted, including negative ones.
                     if ( placeId <= 0 || menge == 0 || !placeIds.Add( placeId ) )
                         return "Jede Lagerzuordnung benötigt einen eindeutigen Lagerplatz und eine Menge.";
-                    var platz = new LagerPosition { PlatzHandle = placeId, Menge = menge, BestandBuchen = true }; line.Lagerplatz.Add( platz, placeId.ToString( Invariant ) );
+                    line.Lagerplatz.Add( new LagerPosition { PlatzHandle = placeId, Menge = menge, BestandBuchen = true }, placeId.ToString( Invariant ) );
                 }
             }
             ApplyCustomFields( row, line.UserProperties );
@@ -767,8 +767,7 @@ WHERE V.Mandant=@Mandant AND V.Typ='VK' AND V.VorPosId=@VorPos
         bool VerifyFramework( Beleg document, string article, int variant, int contract, int position )
         {
             var connection = Mandant.MainDevice.GenericConnection;
-            CultureInfo culture = Invariant;
-            string sql = string.Format( culture, @"
+            string sql = string.Format( Invariant, @"
 SELECT 1 FROM KHKRahmenvertrag AS R
 INNER JOIN KHKRahmenvertragPositionen AS P ON P.Mandant = R.Mandant AND P.RahmenId = R.Id
 WHERE R.Mandant = {7} AND R.Id = {0} AND P.RavPosId = {1}

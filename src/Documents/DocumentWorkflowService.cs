@@ -635,7 +635,7 @@ namespace IxlaNo.Documents
                 // Any invalid or duplicate line makes the whole selection null. Without Positionen
                 // the selection is empty, which means every available quantity is taken.
                 if (id <= 0 || quantity <= 0 || location < 0 || (expectedPrice < 0 && expectedPrice != -1m) || values.ContainsKey(id)) return null;
-                values.Add(id, new Selection(quantity, location, expectedPrice != -1m ? (decimal?)expectedPrice : null));
+                values.Add(id, new Selection(quantity, location, expectedPrice != -1m ? expectedPrice : null));
             }
             return values;
         }

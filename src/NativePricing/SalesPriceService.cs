@@ -41,7 +41,7 @@ namespace IxlaNo.NativePricing
             result["Mengeneinheit"] = unit;
             result["Preisliste"] = hasPriceList ? priceList : null;
             // Computed independently of the customer, so both prices can be returned side by side.
-            result["PreislistenEinzelpreis"] = hasPriceList ? ReadUnitPrice(priceList, article, quantity) : (decimal?)null;
+            result["PreislistenEinzelpreis"] = hasPriceList ? ReadUnitPrice(priceList, article, quantity) : null;
             // Without a customer no quotation is built and the customer price fields stay null.
             if (!hasCustomer)
             {
@@ -117,7 +117,7 @@ ORDER BY A.AbMenge DESC";
             command.AppendInParameter("Liste", typeof(String), priceList);
             command.AppendInParameter("Artikel", typeof(String), article);
             command.AppendInParameter("Menge", typeof(Decimal), quantity);
-            using (var reader = command.ExecuteReader()) return reader.Read() && reader["Einzelpreis"] != DBNull.Value ? Convert.ToDecimal(reader["Einzelpreis"], CultureInfo.InvariantCulture) : (decimal?)null;
+            using (var reader = command.ExecuteReader()) return reader.Read() && reader["Einzelpreis"] != DBNull.Value ? Convert.ToDecimal(reader["Einzelpreis"], CultureInfo.InvariantCulture) : null;
         }
 
         /// <summary>
