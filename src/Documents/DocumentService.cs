@@ -90,19 +90,19 @@ namespace IxlaNo.Documents
             var connection = Mandant.MainDevice.GenericConnection;
             bool transaction = false;
             bool completed = false;
-            var lines = new List<BelegPosition>();
+            var contractLines = new List<BelegPosition>();
             using ( var document = new Beleg( Mandant, Direction, true ) ) {
                 try {
                     int sourceHandle = Value<int>( input, "ReferenzBelegHandle", 0 );
                     // Offer conversion needs a VVA or VSS kind and a positive reference handle.
                     // The source kind is checked later, when the header is applied.
                     bool offer = sales && sourceHandle > 0 && ( kind == "VVA" || kind == "VSS" );
-                    var plans = input.GetChild<DataContainerSet>( "Positionen" );
+                    var positions = input.GetChild<DataContainerSet>( "Positionen" );
                     // SortedSet drops duplicate contracts and yields them in ascending order, so
                     // concurrent requests take the contract row locks in the same order.
                     var contracts = new SortedSet<int>();
-                    if ( sales && plans != null ) {
-                        foreach ( DataContainer row in plans ) {
+                    if ( sales && positions != null ) {
+                        foreach ( DataContainer row in positions ) {
                             int value = Value<int>( row, "RahmenvertragsHandle", 0 );
                             if ( value > 0 ) contracts.Add( value );
                         }
@@ -127,12 +127,12 @@ namespace IxlaNo.Documents
                     if ( !document.Initialize( kind, date, year ) || !document.SetKonto( customer, false ) )
                         return Invalid( "Sage konnte die Belegart oder das Konto nicht initialisieren." );
 
-                    string headerError = ApplyHeader( document, input, sales );
-                    if ( headerError != null ) return Invalid( headerError );
-                    if ( plans != null )
-                        foreach ( DataContainer row in BalanceGroups( plans ) ) {
-                            headerError = AddPosition( document, row, lines );
-                            if ( headerError != null ) return Invalid( headerError );
+                    string error = ApplyHeader( document, input, sales );
+                    if ( error != null ) return Invalid( error );
+                    if ( positions != null )
+                        foreach ( DataContainer row in BalanceGroups( positions ) ) {
+                            error = AddPosition( document, row, contractLines );
+                            if ( error != null ) return Invalid( error );
                         }
                     // With no lines in the request, the lines of the reference document are taken
                     // over.
@@ -151,7 +151,7 @@ namespace IxlaNo.Documents
                     if ( transaction && !request.IsOnlyValidation ) {
                         if ( offer && !SageOfferConversion.IsPersisted( Mandant, document ) )
                             return Invalid( "Sage konnte das Angebot nicht mit dem Auftrag verknüpfen." );
-                        foreach ( BelegPosition line in lines )
+                        foreach ( BelegPosition line in contractLines )
                             if ( !SalesFrameworkLinkExists( line ) )
                                 return Invalid( "Sage konnte den Rahmenvertragsabruf nicht im Vorgang speichern." );
                         connection.CommitTransaction();
@@ -591,11 +591,11 @@ namespace IxlaNo.Documents
                         document.Liefertermin = delivery.Value.Date;
                         document.Lieferwoche = CalendarWeekDIN1355.FromDate( document.Liefertermin ).ToInt32;
                     }
-                    var plans = input.GetChild<DataContainerSet>( "Positionen" );
+                    var positions = input.GetChild<DataContainerSet>( "Positionen" );
                     bool changed = delivery.HasValue || confirmationNumber != null;
-                    if ( plans != null ) {
+                    if ( positions != null ) {
                         var handles = new HashSet<int>();
-                        foreach ( DataContainer row in plans ) {
+                        foreach ( DataContainer row in positions ) {
                             int lineID = Value<int>( row, "BelPosID", 0 );
                             // Each BelPosID must be positive, appear once, and name an article
                             // line of this order.

@@ -137,8 +137,8 @@ namespace IxlaNo.Documents
                     return DataActionResult.Succeeded(Response(sourceDocument, sourceId, action, forward, correction, documentsBefore, false));
                 }
 
-                var reference = Field(input, "AufrufId", "").Trim();
-                if (reference.Length == 0 || reference.Length > 100)
+                var requestId = Field(input, "AufrufId", "").Trim();
+                if (requestId.Length == 0 || requestId.Length > 100)
                     return Invalid("Für eine Buchung ist eine stabile AufrufId mit maximal 100 Zeichen erforderlich.");
                 var targetKind = action == "Korrigieren" ? correction : forward;
                 if (targetKind == null)
@@ -150,7 +150,7 @@ namespace IxlaNo.Documents
                 // The AufrufId is stored as "WMCP-" plus the first 28 hex digits of its SHA-256,
                 // so every stored reference is 33 characters long whatever the caller sent, and
                 // the same AufrufId always maps to the same value.
-                var referenceValue = "WMCP-" + Digest(reference).Substring(0, 28);
+                var referenceValue = "WMCP-" + Digest(requestId).Substring(0, 28);
                 // The fingerprint covers source, action and the selection sorted by QuellBelPosID,
                 // so the order of submitted positions does not change it. Quantities and prices
                 // use "G29", which drops trailing zeros, so 5 and 5.00 give the same fingerprint.
@@ -436,7 +436,7 @@ namespace IxlaNo.Documents
             return candidates.Count == 1 ? candidates[0] : null;
         }
 
-        DataContainer Response(Beleg document, int sourceId, string action, string forward, string correction, string successors, bool repeated)
+        DataContainer Response(Beleg document, int sourceId, string action, string forward, string correction, string caseDocuments, bool repeated)
         {
             var response = new DataContainer { KeyValue = document.Handle.ToString(Invariant) };
             response["BelID"] = document.Handle;
@@ -449,7 +449,7 @@ namespace IxlaNo.Documents
             response["Aktion"] = action;
             response["NaechstesKennzeichen"] = forward;
             response["KorrekturKennzeichen"] = correction;
-            response["Vorgangsbelege"] = successors;
+            response["Vorgangsbelege"] = caseDocuments;
             response["Wiederholung"] = repeated;
             // For a purchase order, successors come from SagePurchaseOrderSuccessors rather than
             // HatFolgebeleg.
