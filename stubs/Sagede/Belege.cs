@@ -198,24 +198,24 @@ namespace Sagede.OfficeLine.Wawi.BelegEngine
         /// <summary>Only the account's main address or a category-41 address linked to it; loads its delivery data into A1.</summary>
         public bool SetLieferadresse(int adressNummer)
         {
-            var a = Address(@"SELECT A.Name1, A.Name2, A.LieferStrasse, A.LieferLand, A.LieferPLZ, A.LieferOrt FROM KHKAdressen A
+            var address = Address(@"SELECT A.Name1, A.Name2, A.LieferStrasse, A.LieferLand, A.LieferPLZ, A.LieferOrt FROM KHKAdressen A
                 JOIN KHKKontokorrent K ON K.Mandant=A.Mandant AND K.Kto=@p2 WHERE A.Mandant=@p0 AND A.Adresse=@p1 AND (K.Adresse=A.Adresse OR EXISTS (SELECT 1
                 FROM KHKAdressenverweise V WHERE V.Mandant=A.Mandant AND V.Adresse=A.Adresse AND V.Kategorie=41 AND V.Verweis LIKE K.Kto || '.%'))", mandant.Id, adressNummer, A0Konto ?? "");
-            if (a == null) return false;
+            if (address == null) return false;
             A1AdressNummer = adressNummer;
-            (A1Name1, A1Name2, A1Strasse, A1Land, A1Postleitzahl, A1Ort) = (a[0], a[1], a[2], a[3], a[4], a[5]);
+            (A1Name1, A1Name2, A1Strasse, A1Land, A1Postleitzahl, A1Ort) = (address[0], address[1], address[2], address[3], address[4], address[5]);
             return true;
         }
 
         /// <summary>Loads the payer's address into A2, its postal fields before its delivery fields.</summary>
         public bool SetAbweichendesRechnungsKonto(string konto, bool a, bool b)
         {
-            var p = Address(@"SELECT A.Name1, A.Name2, COALESCE(NULLIF(A.PostStrasse,''),A.LieferStrasse), COALESCE(NULLIF(A.PostLand,''),A.LieferLand),
+            var payer = Address(@"SELECT A.Name1, A.Name2, COALESCE(NULLIF(A.PostStrasse,''),A.LieferStrasse), COALESCE(NULLIF(A.PostLand,''),A.LieferLand),
                 COALESCE(NULLIF(A.PostPLZ,''),A.LieferPLZ), COALESCE(NULLIF(A.PostOrt,''),A.LieferOrt) FROM KHKKontokorrent K
                 JOIN KHKAdressen A ON A.Mandant=K.Mandant AND A.Adresse=K.Adresse WHERE K.Mandant=@p0 AND K.KtoArt=@p1 AND K.Kto=@p2", mandant.Id, sales ? "D" : "K", konto ?? "");
-            if (p == null) return false;
+            if (payer == null) return false;
             if (sales) VKRechnungsempfaenger = konto; else EKRechnungsersteller = konto;
-            (A2Name1, A2Name2, A2Strasse, A2Land, A2Postleitzahl, A2Ort) = (p[0], p[1], p[2], p[3], p[4], p[5]);
+            (A2Name1, A2Name2, A2Strasse, A2Land, A2Postleitzahl, A2Ort) = (payer[0], payer[1], payer[2], payer[3], payer[4], payer[5]);
             return true;
         }
 

@@ -1,6 +1,6 @@
 // Stand-in for the ERP host's API: the database connection. The host's SQL Server is replaced by
 // PostgreSQL through Npgsql. The project's T-SQL text is kept as written and rewritten here before
-// it is run (rules R1-R6 of the SQL notes); the helper objects it needs live in stubs/db/schema.sql.
+// it is run; the helper objects it needs live in stubs/db/schema.sql.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -168,9 +168,9 @@ namespace Sagede.OfficeLine.Data
     }
 
     /// <summary>
-    /// T-SQL to PostgreSQL, on a copy with literals and comments masked: R1 EXEC batch to a
-    /// function call, R2 table hints dropped, R4 [name] quoted, R5 CONVERT to CAST, R6 OUTER APPLY
-    /// to LATERAL, R3 leading TOP to LIMIT.
+    /// T-SQL to PostgreSQL, on a copy with literals and comments masked: an EXEC batch becomes a
+    /// function call, table hints are dropped, [name] is quoted, CONVERT becomes CAST, OUTER APPLY
+    /// becomes LATERAL and a leading TOP becomes LIMIT.
     /// </summary>
     internal static class TSql
     {
